@@ -1,0 +1,2 @@
+using System; using System.IO; using System.Windows.Forms;
+namespace BrineLin{public static class Diagnostics{public static void Record(string area,Exception error){try{Directory.CreateDirectory(Paths.Root);File.AppendAllText(Paths.Log,DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+" ["+area+"] "+error+Environment.NewLine);}catch{}}public static void Fatal(Exception error){Record("fatal",error);MessageBox.Show(error.Message,"BRINELIN MOBILE",MessageBoxButtons.OK,MessageBoxIcon.Error);}}}

@@ -1,0 +1,2 @@
+using System; using System.IO;
+namespace BrineLin{public static class Paths{public static string Root=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BrineLin");public static string Downloads=>Path.Combine(Root,"Downloads");public static string Apps=>Path.Combine(Root,"Apps");public static string Settings=>Path.Combine(Root,"settings.json");public static string Log=>Path.Combine(Root,"launcher.log");}}

@@ -1,0 +1,2 @@
+using System.Drawing; using System.Windows.Forms;
+namespace BrineLin{public sealed class ProgressView:Control{public int Value;public ProgressView(){DoubleBuffered=true;}public void Reset(){Value=0;Invalidate();}protected override void OnPaint(PaintEventArgs e){e.Graphics.Clear(Color.FromArgb(24,38,55));using(var fill=new SolidBrush(Color.FromArgb(35,214,177)))e.Graphics.FillRectangle(fill,0,0,Width*Value/100,Height);}}}
