@@ -101,6 +101,7 @@ public class LauncherTests : IClassFixture<Stand>
     public void LauncherOpensTheNewestVersion()
     {
         Assert.Equal(Path.Combine(Paths.Downloads, "20260717.apk") + " brinelin-mobile://open?version=20260717&offline=0", Launch(false));
+        Assert.Equal(Path.Combine(Paths.Downloads, "20260717.apk") + " brinelin-mobile://open?version=20260717&offline=0", Launch(false, new Config { Api = config.Api, OldFolder = "root/none" }));
         Assert.Equal("20260717.apk", Config.Load().LastVersion);
         Assert.True(Drive.HasApp("Tool A"));
     }
@@ -124,10 +125,12 @@ public class LauncherTests : IClassFixture<Stand>
     }
 
     // Runs the launcher as Program does until the tool stand-in writes what it was opened with, for a minute at most.
-    string Launch(bool chooseOldTool)
+    // With a failing config it starts with that one and, once the error shows, chooses Retry with the good one.
+    string Launch(bool chooseOldTool, Config failing = null)
     {
-        config.Save();
+        (failing ?? config).Save();
         string opened = Path.Combine(Paths.Root, "opened.txt");
+        File.Delete(opened);
         Launcher launcher = null;
         var ended = new ManualResetEventSlim();
         Ui.Add(() => { launcher = new Launcher(); Application.Run(launcher); ended.Set(); });
@@ -136,6 +139,8 @@ public class LauncherTests : IClassFixture<Stand>
             Thread.Sleep(100);
             if (chooseOldTool && launcher != null && launcher.IsHandleCreated)
                 launcher.BeginInvoke((Action)(() => { foreach (var button in launcher.Controls.OfType<Button>()) if (button.Visible && button.Text == "Mở tool cũ") button.PerformClick(); }));
+            if (failing != null && launcher != null && launcher.IsHandleCreated)
+                launcher.BeginInvoke((Action)(() => { foreach (var dialog in Application.OpenForms.Cast<Form>().Where(form => form != launcher).ToArray()) { config.Save(); dialog.DialogResult = DialogResult.Retry; } }));
         }
         Assert.True(File.Exists(opened), "the launcher opened no tool");
         launcher.BeginInvoke((Action)launcher.Close);
